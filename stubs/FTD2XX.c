@@ -40,8 +40,7 @@ uint32_t FT_OpenEx(void *pvArg1, uint32_t flags, void **handle)
         return FT_INVALID_PARAMETER;
     for (uint32_t i = 0; i < count; i++)
     {
-        size_t length = strlen(boards[i]);
-        if (strncmp((const char *)pvArg1, boards[i], length) == 0 && ((const char *)pvArg1)[length] == '\0')
+        if (strcmp((const char *)pvArg1, boards[i]) == 0)
             return handle_open(boards[i], handle);
     }
     return FT_DEVICE_NOT_FOUND;

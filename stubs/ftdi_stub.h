@@ -36,16 +36,15 @@ static uint32_t board_list(char boards[MAX_BOARDS][SERIAL_SIZE + 1])
 
     while (list != NULL && *list != '\0' && count < MAX_BOARDS)
     {
-        size_t length = strcspn(list, " ");
-        if (length > 0)
+        size_t token = strcspn(list, " ");
+        if (token > 0)
         {
-            if (length > SERIAL_SIZE)
-                length = SERIAL_SIZE;
+            size_t length = token < SERIAL_SIZE ? token : SERIAL_SIZE;
             memcpy(boards[count], list, length);
             boards[count][length] = '\0';
             count++;
         }
-        list += strcspn(list, " ");
+        list += token;
         list += strspn(list, " ");
     }
     return count;
