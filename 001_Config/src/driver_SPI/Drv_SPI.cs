@@ -212,12 +212,6 @@ namespace driver_SPI
 
             RW_Data_Strct.transferOptions = SPI_TRANSFER_OPTIONS_CHIPSELECT_ENABLE | SPI_TRANSFER_OPTIONS_CHIPSELECT_DISABLE;
             status = SPI_Write(handle, ref RW_Data_Strct.DataBuf[0], ByteSize, ref RW_Data_Strct.sizeTransferred, RW_Data_Strct.transferOptions);
-            if (status != FT_STATUS.FT_OK)
-            {
-                // On a failed write the library is cleaned up here, and Drv_SPI_Fin then calls
-                // cleanup a second time.
-                Cleanup_libMPSSE();
-            }
 
             return status;
         }

@@ -162,6 +162,10 @@ namespace driver_USB
             status |= FT_GetQueueStatus(ftHandle, ref dwNumInputBuffer);
             if (status == FT_STATUS.FT_OK && dwNumInputBuffer > 0)
             {
+                if (dwNumInputBuffer > InputBuffer.Length)
+                {
+                    InputBuffer = new byte[dwNumInputBuffer];
+                }
                 status |= FT_Read(ftHandle, ref InputBuffer[0], dwNumInputBuffer, ref dwNumBytesRead);
             }
             // The transfer sizes are 64 KB, the read and write timeouts are 3 s, and the latency
@@ -185,11 +189,11 @@ namespace driver_USB
         {
             ASCIIEncoding enc = new ASCIIEncoding();
             FT_STATUS status;
-            byte[] strByte = enc.GetBytes(SN);
+            byte[] strByte = enc.GetBytes(SN + "\0");
             GCHandle hStr = GCHandle.Alloc(strByte, GCHandleType.Pinned);
 
-            // The serial is passed as ASCII bytes with no added terminator, so the native side
-            // reads up to whatever null follows in memory.
+            // The serial is passed as ASCII bytes with a terminating null added, as the native side
+            // reads it up to the null.
             status = FT_OpenEx(hStr.AddrOfPinnedObject(), FT_OPEN_BY_SERIAL_NUMBER, ref ftHandle);
 
             hStr.Free();
@@ -205,7 +209,7 @@ namespace driver_USB
         {
             ASCIIEncoding enc = new ASCIIEncoding();
             FT_STATUS status;
-            byte[] strByte = enc.GetBytes(SN);
+            byte[] strByte = enc.GetBytes(SN + "\0");
             GCHandle hStr = GCHandle.Alloc(strByte, GCHandleType.Pinned);
 
             // This opens its own handle, overwriting the one passed in, and closes it again before
@@ -229,20 +233,20 @@ namespace driver_USB
     }
 
     /// <summary>
-    /// These values differ from the private constants above of the same names; the code above uses
-    /// the constants, not this enum.
+    /// These values match the private constants above of the same names; the code above uses the
+    /// constants, not this enum.
     /// </summary>
     public enum FT_LIST : int
     {
         FT_LIST_BY_INDEX = 0x40000000,
-        FT_OPEN_BY_LOCATION = 0x20000000
+        FT_OPEN_BY_LOCATION = 0x00000004
     }
 
     public enum FT_OPEN_EX : int
     {
         FT_OPEN_BY_SERIAL_NUMBER = 0x00000001,
         FT_OPEN_BY_DESCRIPTION = 0x00000002,
-        FT_LIST_ALL = 0x00000004
+        FT_LIST_ALL = 0x20000000
     }
 
     public enum FT_BIT_MODE : int

@@ -235,12 +235,6 @@ namespace driver_SPI
             // releases it after them, so the whole buffer goes out in one framed transfer.
             status = SPI_Write(handle, ref RW_Data_Strct.DataBuf[0], ByteSize,
                                            ref RW_Data_Strct.sizeTransferred, RW_Data_Strct.transferOptions);
-            if (status != FT_STATUS.FT_OK)
-            {
-                // On a failed write, the library is cleaned up here. The caller still calls
-                // Drv_SPI_Fin afterwards, which runs cleanup again.
-                Cleanup_libMPSSE();
-            }
             return status;
         }
 

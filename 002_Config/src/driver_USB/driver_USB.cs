@@ -23,13 +23,13 @@ namespace driver_USB
     {
         FT_OPEN_BY_SERIAL_NUMBER = 0x00000001,
         FT_OPEN_BY_DESCRIPTION = 0x00000002,
-        FT_LIST_ALL = 0x00000004,
+        FT_LIST_ALL = 0x20000000,
     }
 
     public enum FT_LIST : int
     {
         FT_LIST_BY_INDEX = 0x40000000,
-        FT_OPEN_BY_LOCATION = 0x20000000,
+        FT_OPEN_BY_LOCATION = 0x00000004,
     };
 
     /// <summary>
@@ -63,8 +63,8 @@ namespace driver_USB
     internal class drv_USB
     {
         /// <summary>
-        /// Shared buffers for draining stale input in Drv_USB_MPSSE_mode. 512 bytes is the most a
-        /// single drain can hold.
+        /// Shared buffers for draining stale input in Drv_USB_MPSSE_mode. The input buffer starts
+        /// at 512 bytes and grows to hold a larger drain.
         /// </summary>
         protected uint dwNumBytesSent = 0, dwNumBytesRead = 0, dwNumInputBuffer = 0;
         protected byte[] OutputBuffer = new byte[512];
@@ -242,6 +242,10 @@ namespace driver_USB
             status |= FT_GetQueueStatus(ftHandle, ref dwNumInputBuffer);
             if (status == Config.FT_STATUS.FT_OK && dwNumInputBuffer > 0)
             {
+                if (dwNumInputBuffer > InputBuffer.Length)
+                {
+                    InputBuffer = new byte[dwNumInputBuffer];
+                }
                 status |= FT_Read(ftHandle, ref InputBuffer[0], dwNumInputBuffer, ref dwNumBytesRead);
             }
             // Read and write timeouts are both 3000 ms. The latency timer is set to 1 ms.
@@ -267,9 +271,9 @@ namespace driver_USB
             Config.FT_STATUS status = Config.FT_STATUS.FT_OTHER_ERROR;
 
             ASCIIEncoding ae = new ASCIIEncoding();
-            // The serial is encoded as ASCII and pinned for the call. FT_OpenEx expects a
-            // null-terminated string in serial-number mode.
-            byte[] SNBuf = ae.GetBytes(SN);
+            // The serial is encoded as ASCII with a terminating null and pinned for the call, as
+            // FT_OpenEx expects a null-terminated string in serial-number mode.
+            byte[] SNBuf = ae.GetBytes(SN + "\0");
             GCHandle hnd = GCHandle.Alloc((object)SNBuf, GCHandleType.Pinned);
 
             status = FT_OpenEx(hnd.AddrOfPinnedObject(), FT_OPEN_BY_SERIAL_NUMBER, ref ftHandle);
@@ -289,7 +293,7 @@ namespace driver_USB
             Config.FT_STATUS status = Config.FT_STATUS.FT_OTHER_ERROR;
 
             ASCIIEncoding ae = new ASCIIEncoding();
-            byte[] SNBuf = ae.GetBytes(SN);
+            byte[] SNBuf = ae.GetBytes(SN + "\0");
             GCHandle hnd = GCHandle.Alloc((object)SNBuf, GCHandleType.Pinned);
 
             // Opens the device by serial, resets it and closes it in one call, so the handle
