@@ -175,8 +175,8 @@ namespace driver_USB
             status |= FT_SetLatencyTimer(ftHandle, 1);
             // A bit-mode reset has to come before MPSSE (0x02) is selected; the order of these two
             // calls matters.
-            status |= FT_SetBitMode(ftHandle, 0xff, 0);
-            status |= FT_SetBitMode(ftHandle, 0x00, 0x02);
+            status |= FT_SetBitMode(ftHandle, (byte)FT_UCMASK.ALL_OUTPUT, (byte)FT_BIT_MODE.RESET);
+            status |= FT_SetBitMode(ftHandle, (byte)FT_UCMASK.ALL_INPUT, (byte)FT_BIT_MODE.MPSSE);
 
             return status;
         }
