@@ -57,7 +57,7 @@ namespace Middle_PMT_VOLTAGE
             // 1000 gives round(1000*4095/3300) = 1241, and 1800 gives 2234.
             UInt16 tmp = (UInt16)Math.Round(Vcont * DAC_DATA_SIZE / (DAC_VCC * PMT_VOLTAGE_RATIO));
             drv_SPI.Write_Data.DataBuf = Mid_Vcont_Change_2Byte(ref tmp);
-            status |= drv_SPI.Drv_SPI_WriteData(index, ref handle, ref SN, (byte)2, SPI_Connect_Device.DAC);
+            status |= drv_SPI.Drv_SPI_WriteData(index, ref handle, ref SN, 2, SPI_Connect_Device.DAC);
             // The board is reopened by serial number and reset after the write, which leaves it
             // out of MPSSE mode for the next caller.
             status |= drv_USB.Drv_USB_Reset(ref SN, ref handle);

@@ -42,7 +42,7 @@ namespace Middle_SERIAL_NUM
                 // An entry that was non-null before the call ends the loop after one read.
                 for (int Time_count = 0; ; Time_count++)
                 {
-                    if (Time_count > (int)TIMEOUT_TIME)
+                    if (Time_count > TIMEOUT_TIME)
                     {
                         status = Config.FT_STATUS.FT_TIME_OUT;
                         break;

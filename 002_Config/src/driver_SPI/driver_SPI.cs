@@ -251,11 +251,10 @@ namespace driver_SPI
         {
             FT_STATUS status = FT_STATUS.FT_OTHER_ERROR;
 
-            drv_SPI Driver = new drv_SPI();
             status = Drv_SPI_Enable(index, ref handle, ref SN, Select_IC);
             // If the enable step fails, the channel is still closed before returning, so the
             // enable's status is what the caller sees.
-            if ((uint)status != 0)
+            if (status != FT_STATUS.FT_OK)
             {
                 Drv_SPI_Fin(ref handle);
                 return status;

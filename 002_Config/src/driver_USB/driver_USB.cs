@@ -190,7 +190,7 @@ namespace driver_USB
             byte[] SerialNumstr = new byte[(byte)SERIAL_NUM_BUF_SIZE.MODULE + 1]; //+1はnull格納用
 
             Config.FT_STATUS status = Config.FT_STATUS.FT_OTHER_ERROR;
-            GCHandle hnd = GCHandle.Alloc((object)SerialNumstr, GCHandleType.Pinned);
+            GCHandle hnd = GCHandle.Alloc(SerialNumstr, GCHandleType.Pinned);
 
             // With the by-index and serial-number flags together, numDevs is treated as a device
             // index, and that device's serial is written into the pinned buffer.
@@ -274,7 +274,7 @@ namespace driver_USB
             // The serial is encoded as ASCII with a terminating null and pinned for the call, as
             // FT_OpenEx expects a null-terminated string in serial-number mode.
             byte[] SNBuf = ae.GetBytes(SN + "\0");
-            GCHandle hnd = GCHandle.Alloc((object)SNBuf, GCHandleType.Pinned);
+            GCHandle hnd = GCHandle.Alloc(SNBuf, GCHandleType.Pinned);
 
             status = FT_OpenEx(hnd.AddrOfPinnedObject(), FT_OPEN_BY_SERIAL_NUMBER, ref ftHandle);
 
@@ -294,7 +294,7 @@ namespace driver_USB
 
             ASCIIEncoding ae = new ASCIIEncoding();
             byte[] SNBuf = ae.GetBytes(SN + "\0");
-            GCHandle hnd = GCHandle.Alloc((object)SNBuf, GCHandleType.Pinned);
+            GCHandle hnd = GCHandle.Alloc(SNBuf, GCHandleType.Pinned);
 
             // Opens the device by serial, resets it and closes it in one call, so the handle
             // written to ftHandle is already closed on return.
