@@ -117,17 +117,17 @@ namespace driver_USB
 
 
         /// <summary>シリアル番号の取得</summary>
-        /// <param name="numDevs">Number of devices.</param>
+        /// <param name="index">Index of the device.</param>
         /// <param name="SerialNumsBuf">Buffer to store serial number in.</param>
         /// <returns>FT STATUS</returns>
-        public FT_STATUS Drv_USB_Get_Serial(UInt32 numDevs, ref string SerialNumsBuf)
+        public FT_STATUS Drv_USB_Get_Serial(UInt32 index, ref string SerialNumsBuf)
         {
             // ListDevices by index writes the serial into this fixed 16-byte buffer, which is
             // pinned so the native call gets a stable address.
             Byte[] SerialNumsBufbyte = new byte[16];
             GCHandle hGetStr = GCHandle.Alloc(SerialNumsBufbyte, GCHandleType.Pinned);
             FT_STATUS status;
-            status = FT_ListDevices(numDevs, hGetStr.AddrOfPinnedObject(), FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER);
+            status = FT_ListDevices(index, hGetStr.AddrOfPinnedObject(), FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER);
 
             if (status == FT_STATUS.FT_OK)
             {

@@ -180,10 +180,10 @@ namespace driver_USB
         /// <summary>
         /// USB-2 Serial Get
         /// </summary>
-        /// <param name="numDevs">どのインデックスをオープンするか</param>
+        /// <param name="index">どのインデックスをオープンするか</param>
         /// <param name="SerialNumsBuf"> シリアル番号格納先</param>
         /// <returns>Error(chapter.Configure TA375 FT_Status page.17 参照)</returns>
-        public Config.FT_STATUS Drv_USB_Get_Serial(UInt32 numDevs, ref string SerialNumsBuf)
+        public Config.FT_STATUS Drv_USB_Get_Serial(UInt32 index, ref string SerialNumsBuf)
         {
             // 8 characters plus one for the terminating null gives a 9-byte buffer. It is pinned
             // so the native call can write into it.
@@ -192,9 +192,9 @@ namespace driver_USB
             Config.FT_STATUS status = Config.FT_STATUS.FT_OTHER_ERROR;
             GCHandle hnd = GCHandle.Alloc(SerialNumstr, GCHandleType.Pinned);
 
-            // With the by-index and serial-number flags together, numDevs is treated as a device
+            // With the by-index and serial-number flags together, index is treated as a device
             // index, and that device's serial is written into the pinned buffer.
-            status = FT_ListDevices(numDevs, hnd.AddrOfPinnedObject(), FT_OPEN_BY_SERIAL_NUMBER | FT_LIST_BY_INDEX);
+            status = FT_ListDevices(index, hnd.AddrOfPinnedObject(), FT_OPEN_BY_SERIAL_NUMBER | FT_LIST_BY_INDEX);
 
             if (status == Config.FT_STATUS.FT_OK)
             {
