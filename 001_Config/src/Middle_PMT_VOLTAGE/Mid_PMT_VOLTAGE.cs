@@ -20,12 +20,12 @@ namespace Middle_PMT_VOLTAGE
         /// <returns>電圧の下位2Byte</returns>
         private Byte[] Mid_Vcont_Change_2Byte(ref UInt16 sendBuf)
         {
-            Byte[] DovBuf = new Byte[2];
+            Byte[] DataBuf = new Byte[2];
 
-            DovBuf[0] = (Byte)((sendBuf >> 8) & 0xF);
-            DovBuf[1] = (Byte)(sendBuf);
+            DataBuf[0] = (Byte)((sendBuf >> 8) & 0xF);
+            DataBuf[1] = (Byte)(sendBuf);
 
-            return DovBuf;
+            return DataBuf;
         }
 
         /// <summary>Vcontを調整</summary>
@@ -55,8 +55,8 @@ namespace Middle_PMT_VOLTAGE
             status |= drv_USB.Drv_USB_Close(ref handle);
             // This maps 0..3300 onto the 12-bit DAC range against the 3.3 V reference; for example
             // 1000 gives round(1000*4095/3300) = 1241, and 1800 gives 2234.
-            UInt16 tmp = (UInt16)Math.Round(Vcont * DAC_DATA_SIZE / (DAC_VCC * PMT_VOLTAGE_RATIO));
-            drv_SPI.Write_Data.DataBuf = Mid_Vcont_Change_2Byte(ref tmp);
+            UInt16 dacData = (UInt16)Math.Round(Vcont * DAC_DATA_SIZE / (DAC_VCC * PMT_VOLTAGE_RATIO));
+            drv_SPI.Write_Data.DataBuf = Mid_Vcont_Change_2Byte(ref dacData);
             status |= drv_SPI.Drv_SPI_WriteData(index, ref handle, ref SN, 2, SPI_Connect_Device.DAC);
             // The board is reopened by serial number and reset after the write, which leaves it
             // out of MPSSE mode for the next caller.

@@ -171,12 +171,12 @@ namespace driver_SPI
             FT_DEVICE_LIST_INFO_NODE channelInfo = new FT_DEVICE_LIST_INFO_NODE();
             status |= SPI_GetChannelInfo(index, ref channelInfo);
 
-            char[] tmp = WhriteSN.ToCharArray();
+            char[] carySN = WhriteSN.ToCharArray();
             // On a mismatch this returns before any channel is opened. The caller then still calls
             // Drv_SPI_Fin with the handle it was given.
             for (int i = 0; i < SN_LENGTH; i++)
             {
-                if (tmp[i] != channelInfo.SerialNumber[i])
+                if (carySN[i] != channelInfo.SerialNumber[i])
                 {
                     status = FT_STATUS.FT_SERIAL_ERROR;
                     return status;
