@@ -192,8 +192,8 @@ namespace driver_USB
             Config.FT_STATUS status = Config.FT_STATUS.FT_OTHER_ERROR;
             GCHandle hnd = GCHandle.Alloc(SerialNumstr, GCHandleType.Pinned);
 
-            // With the by-index and serial-number flags together, index is treated as a device
-            // index, and that device's serial is written into the pinned buffer.
+            // With the by-index and serial-number flags together, index picks a device from the
+            // driver's list, and that device's serial is written into the pinned buffer.
             status = FT_ListDevices(index, hnd.AddrOfPinnedObject(), FT_OPEN_BY_SERIAL_NUMBER | FT_LIST_BY_INDEX);
 
             if (status == Config.FT_STATUS.FT_OK)
